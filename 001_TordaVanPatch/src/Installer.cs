@@ -12,7 +12,7 @@ using System.Windows.Forms;
 using System.Xml;
 using Microsoft.Win32;
 using TordaVan.Patch.Client;
-using TordaVan.Patch.Client.UserSettings;
+using static TordaVan.Patch.Client.UserSettings;
 using IWshRuntimeLibrary;
 using File = System.IO.File;
 #endregion
@@ -1591,7 +1591,7 @@ namespace TordaVan.Patch
 
 			try
 			{
-				RegistryKey key;
+				Microsoft.Win32.RegistryKey key;
 
 				try
 				{

@@ -359,12 +359,12 @@ namespace TordaVan.Patch.Client
 
 				while (offset < length)
 				{
-					if (!_Downloading || PatchClient.Exiting)
+					if ((!_Downloading && !_Unpacking) || PatchClient.Exiting)
 						break;
 
 					for (int i = 0; i < tasks.Length; ++i)
 					{
-						if (!_Downloading || PatchClient.Exiting)
+						if ((!_Downloading && !_Unpacking) || PatchClient.Exiting)
 						{
 							fail = i;
 							break;
@@ -782,14 +782,14 @@ namespace TordaVan.Patch.Client
 				{
 					Window w = PatchClient.Instance.Interface;
 
-					MessageBoxResult r = MessageBox.Show(
+					MessageBoxResult r = w.Dispatcher.Invoke(() => MessageBox.Show(
 						w,
-						("Update Available (" + ver + ")"),
 						"An update is available for Project Ultima\nDo you want to download and install it now?",
+						("Update Available (" + ver + ")"),
 						MessageBoxButton.YesNo,
 						MessageBoxImage.Question,
 						MessageBoxResult.Yes
-					);
+					));
 
 					if (r != MessageBoxResult.Yes)
 					{

@@ -656,11 +656,12 @@ namespace TordaVan.Patch.Client
 				{
 					// Forget anything that's not medial and minor.
 					var pieces = format.Split( ':' );
-					format = string.Join( string.Empty, pieces.Skip( pieces.Length - 3 ) );
+					format = string.Join( ":", pieces.Skip( pieces.Length - 3 ) );
 				}
 
-				// The invariant culture makes ':' parse the same way on every system locale.
-				delay = TimeSpan.Parse( format, System.Globalization.CultureInfo.InvariantCulture );
+				// The three parts are hours, minutes and seconds, and carry over: "00:00:90" is 90 seconds.
+				var parts = format.Split( ':' ).Select( p => int.Parse( p, System.Globalization.CultureInfo.InvariantCulture ) ).ToArray();
+				delay = new TimeSpan( parts[0], parts[1], parts[2] );
 				return true;
 			}
 			catch

@@ -41,8 +41,8 @@ namespace TordaVan.Patch.IO
             LocalHash = localHash;
             RemoteHash = remoteHash;
             _Action = action;
-            // Nothing and Skip start unapplied.
-            Apply = (_Action != FileAction.Nothing && _Action != FileAction.Skip);
+            // None and Skip start unapplied.
+            Apply = (_Action != FileAction.None && _Action != FileAction.Skip);
         }
     }
 }

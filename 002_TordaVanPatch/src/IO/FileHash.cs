@@ -167,9 +167,8 @@ namespace TordaVan.Patch.IO
 			}
 			if (!string.IsNullOrWhiteSpace(Prefix))
 			{
-				// Replace removes every occurrence of the prefix character in the path, not only
-				// the one at the start of the name.
-				RealName = PrefixedName.Replace(Prefix, string.Empty);
+				// Only the prefix at the start of the file name goes; the folders keep theirs.
+				RealName = PrefixedName.Substring(0, PrefixedName.Length - fileName.Length) + fileName.Substring(1);
 			}
 			Hash = hash;
 			Size = size;

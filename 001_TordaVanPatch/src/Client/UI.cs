@@ -68,7 +68,7 @@ namespace TordaVan.Patch.Client
 			Invoke(() => Speed.Text = String.Empty);
 		}
 
-		private void UpdateProgress(System.Windows.Controls.ProgressBar bar, Double value, Double max)
+		private void UpdateProgress(ProgressBar bar, Double value, Double max)
 		{
 			Invoke(() =>
 			{
@@ -77,7 +77,7 @@ namespace TordaVan.Patch.Client
 			});
 		}
 
-		private void FillProgress(System.Windows.Controls.ProgressBar bar)
+		private void FillProgress(ProgressBar bar)
 		{
 			Invoke(() => bar.Value = bar.Maximum);
 		}

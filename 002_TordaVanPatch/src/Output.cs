@@ -12,9 +12,14 @@ namespace TordaVan.Patch
 		/// <summary>
 		/// The text is formatted only when args are given, so a plain line may hold braces.
 		/// </summary>
+		public static string Format(string format, object[] args)
+		{
+			return args != null && args.Length > 0 ? string.Format(format, args) : format;
+		}
+
 		public static void ToConsole(string format, params object[] args)
 		{
-			Console.WriteLine(args != null && args.Length > 0 ? string.Format(format, args) : format);
+			Console.WriteLine(Format(format, args));
 		}
 
 		public static void ToConsole(string message, Exception e)

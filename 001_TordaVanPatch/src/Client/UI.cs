@@ -32,15 +32,9 @@ namespace TordaVan.Patch.Client
 			Dispatcher.BeginInvoke(action);
 		}
 
-		/// <summary>
-		/// The line is formatted only when args are given, so a plain line may hold braces.
-		/// </summary>
-		public void UpdateStatus(String value, params Object[] args)
+		public void UpdateStatus(String format, params Object[] args)
 		{
-			if (args != null && args.Length > 0)
-			{
-				value = String.Format(value, args);
-			}
+			var value = Output.Format(format, args);
 
 			PatchClient.Logs.Enqueue(value);
 			LogInterface?.Log(value);
@@ -54,7 +48,7 @@ namespace TordaVan.Patch.Client
 
 		public void UpdateSpeed(String format, params Object[] args)
 		{
-			var value = args != null && args.Length > 0 ? String.Format(format, args) : format;
+			var value = Output.Format(format, args);
 			Invoke(() => Speed.Text = value);
 		}
 

@@ -147,24 +147,25 @@ namespace TordaVan.Patch.Tests
 
 		/// <summary>
 		/// Writes data the way PatchProcessor.Buffer and Segment do: one stream held open, and a
-		/// stream a segment, each written at its offset from a StreamBuffer, all at once.
+		/// stream a segment, each written at its offset from a StreamBuffer, all at once. The
+		/// state expects size bytes, or all of data when size is -1.
 		/// </summary>
-		private static PatchState Transfer(string file, byte[] data, int chunk)
+		private static PatchState Transfer(string file, byte[] data, int chunk, long size = -1)
 		{
 			var state = PatchState.AcquireState(file);
 			state.Start();
 			state.Length = 0L;
-			state.Size = data.Length;
+			state.Size = size < 0 ? data.Length : size;
 
 			var source = new MemoryStream(data);
 			var held = state.AcquireStream();
 			var tasks = new List<Task>();
 
-			for (long offset = 0; offset < data.Length; offset += chunk)
+			for (long offset = 0; offset < state.Size; offset += chunk)
 			{
 				var stream = state.AcquireStream();
 				var buffer = new StreamBuffer(chunk);
-				long segment = state.ProfileFunction<Stream, long, long, long>(buffer.ReadFromStream, source, 0, Math.Min(chunk, data.Length - offset));
+				long segment = state.ProfileFunction<Stream, long, long, long>(buffer.ReadFromStream, source, 0, Math.Min(chunk, state.Size - offset));
 				stream.Seek(offset, SeekOrigin.Begin);
 
 				tasks.Add(buffer.WriteToStreamAsync(stream, 0, segment).ContinueWith(t =>
@@ -193,6 +194,16 @@ namespace TordaVan.Patch.Tests
 			Assert.True(state.IsComplete);
 			Assert.Equal(1.0, state.Progress);
 			Assert.Equal(data, File.ReadAllBytes(path));
+		}
+
+		[Fact]
+		public void PatchStateFailsWhenTheSourceEndsBeforeItsSize()
+		{
+			Assert.Throws<EndOfStreamException>(() => Transfer(S + "short.bin", new byte[2500], 1000, 4000));
+
+			var state = PatchState.AcquireState(S + "short.bin");
+			state.Finish();
+			Assert.False(state.IsComplete);
 		}
 
 		[Fact]

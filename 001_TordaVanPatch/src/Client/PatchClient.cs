@@ -452,6 +452,7 @@ namespace TordaVan.Patch.Client
 			ClearStatus();
 
 			UpdateButtons();
+			UpdatePatchStatus();
 			PatchProcessor.FlushErrors();
 			PatchProcessor.ClearQueue();
 		}

@@ -87,15 +87,16 @@ namespace TordaVan.Patch.Client
 		public void ResetProgress2() { UpdateProgress(Progress2, 0, 1); }
 
 		/// <summary>
-		/// The actions wait for an idle install; a launch button also for its executable.
+		/// The actions wait for an idle launcher, as they pick a folder when none is installed; a launch button also for an install and its executable.
 		/// </summary>
 		public void UpdateButtons()
 		{
 			Invoke(() =>
 			{
+				Verify.IsEnabled = Relocate.IsEnabled = !PatchClient.IsWorking;
+
 				var idle = !PatchClient.IsWorking && Installer.IsInstalled;
 
-				Verify.IsEnabled = Relocate.IsEnabled = idle;
 				Play.IsEnabled = idle && File.Exists(Installer.CombinePath(Installer.UOExePath));
 				ClassicUO.IsEnabled = idle && File.Exists(Installer.CombinePath(Installer.ClassicUOExePath));
 				Razor.IsEnabled = idle && File.Exists(Installer.CombinePath(Installer.RazorExePath));

@@ -162,6 +162,11 @@ namespace TordaVan.Patch.Client
 						if ( oldEntries == null )
 							json[kv.Key.Name] = oldEntries = new Dictionary<String, Object>();
 
+						// The game client's own settings file is read into the chosen entries
+						// before they are parsed, so its values reach the properties.
+						if ( Installer.LoadPatchSettings( kv.Key.Name, oldEntries ) )
+							isDirty = true;
+
 						foreach ( var pi in kv.Value )
 						{
 							try
@@ -234,8 +239,6 @@ namespace TordaVan.Patch.Client
 				foreach ( var kv in json.Where( n => n.Value is Dictionary<String, Object> ) )
 				{
 					var rootEntries = (Dictionary<String, Object>)kv.Value;
-					if ( Installer.LoadPatchSettings( kv.Key, rootEntries ) )
-						isDirty = true;
 
 					foreach ( var kv2 in rootEntries )
 						Cache( kv.Key, kv2.Key, kv2.Value, true );

@@ -19,7 +19,8 @@ namespace TordaVan.Patch.IO
 		}
 
 		/// <summary>
-		/// Reads until count bytes are in or src ends, and gives how many were read.
+		/// Reads count bytes from src and gives count; a source that ends first is a failed
+		/// transfer and throws EndOfStreamException.
 		/// </summary>
 		public long ReadFromStream(Stream src, long offset, long count)
 		{
@@ -31,7 +32,7 @@ namespace TordaVan.Patch.IO
 
 				if (n <= 0)
 				{
-					break;
+					throw new EndOfStreamException();
 				}
 
 				read += n;

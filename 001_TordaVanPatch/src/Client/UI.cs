@@ -87,7 +87,8 @@ namespace TordaVan.Patch.Client
 		public void ResetProgress2() { UpdateProgress(Progress2, 0, 1); }
 
 		/// <summary>
-		/// The actions wait for an idle launcher, as they pick a folder when none is installed; a launch button also for an install and its executable.
+		/// The actions wait for an idle launcher, as they pick a folder when none is installed; a
+		/// launch button also for an install and its executable.
 		/// </summary>
 		public void UpdateButtons()
 		{

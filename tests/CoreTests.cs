@@ -51,6 +51,8 @@ namespace TordaVan.Patch.Tests
 			var saved = new Manifest(path) { Version = new Version(1, 2, 3, 4) };
 			saved.Files.Add(S + "client.exe");
 			saved.Save();
+			Assert.True(saved.Refresh());
+			Assert.Equal(new[] { S + "client.exe" }, saved.Files);
 			File.AppendAllLines(path, new[] { "# a comment", "[bad]", "", S + "Razor" + S + "Razor.exe" });
 
 			var loaded = new Manifest(path);

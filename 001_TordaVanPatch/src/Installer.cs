@@ -519,7 +519,7 @@ namespace TordaVan.Patch
 								{
 								}
 
-								PatchClient.UpdateSpeed("{0:#,0} / {1:#,0}", --done, dirs.Count);
+								PatchClient.UpdateSpeed("{0:#,0} / {1:#,0}", Interlocked.Decrement(ref done), dirs.Count);
 								PatchClient.UpdateProgress2(done, dirs.Count);
 							});
 
@@ -544,7 +544,7 @@ namespace TordaVan.Patch
 								{
 								}
 
-								PatchClient.UpdateSpeed("{0:#,0} / {1:#,0}", --done, files.Count);
+								PatchClient.UpdateSpeed("{0:#,0} / {1:#,0}", Interlocked.Decrement(ref done), files.Count);
 								PatchClient.UpdateProgress2(done, files.Count);
 							});
 
@@ -590,7 +590,7 @@ namespace TordaVan.Patch
 								{
 								}
 
-								PatchClient.UpdateSpeed("{0:#,0} / {1:#,0}", --done, dirs.Count);
+								PatchClient.UpdateSpeed("{0:#,0} / {1:#,0}", Interlocked.Decrement(ref done), dirs.Count);
 								PatchClient.UpdateProgress2(done, dirs.Count);
 							});
 
@@ -615,7 +615,7 @@ namespace TordaVan.Patch
 								{
 								}
 
-								PatchClient.UpdateSpeed("{0:#,0} / {1:#,0}", --done, files.Count);
+								PatchClient.UpdateSpeed("{0:#,0} / {1:#,0}", Interlocked.Decrement(ref done), files.Count);
 								PatchClient.UpdateProgress2(done, files.Count);
 							});
 

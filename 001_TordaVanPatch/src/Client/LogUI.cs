@@ -83,7 +83,7 @@ namespace TordaVan.Patch.Client
 			{
 				EditingCommands.MoveToDocumentStart.Execute(null, Text);
 
-				while (--_Lines > 1024)
+				for (; _Lines > 1024; --_Lines)
 				{
 					EditingCommands.SelectDownByLine.Execute(null, Text);
 				}

@@ -641,6 +641,7 @@ namespace TordaVan.Patch.Client
 			{
 				if (s.Length == 0)
 				{
+					s.Dispose();
 					data = String.Empty;
 					return true;
 				}
@@ -825,7 +826,16 @@ namespace TordaVan.Patch.Client
 				string src = s.FullName;
 				string dst = Installer.CombinePath("Project Ultima Launcher.exe");
 
-				File.Move(src, dst);
+				try
+				{
+					File.Move(src, dst);
+				}
+				catch
+				{
+					// The old launcher goes back in place when the new one can't be moved in.
+					File.Move(bak, exe);
+					throw;
+				}
 
 				Output.ToConsole("Update: Success");
 				return true;
@@ -838,6 +848,7 @@ namespace TordaVan.Patch.Client
 			finally
 			{
 				s.Finish();
+				PatchState.ReleaseState(s);
 			}
 		}
 

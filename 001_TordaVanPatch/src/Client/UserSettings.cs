@@ -214,11 +214,15 @@ namespace TordaVan.Patch.Client
 							{
 							}
 						}
+
+						reg?.Close();
 					}
 					catch
 					{
 					}
 				}
+
+				legacy?.Close();
 
 				// The legacy registry tree is only removed once its values can be saved to the
 				// install folder. Otherwise they would be lost.

@@ -97,6 +97,7 @@ namespace TordaVan.Patch.IO
 				array[i] = Files[i - 1];
 			}
 			File.WriteAllLines(manifest.FullName, array);
+			manifest.Refresh();
 		}
 
 		public void Unload()

@@ -97,7 +97,6 @@ namespace TordaVan.Patch.IO
 				array[i] = Files[i - 1];
 			}
 			File.WriteAllLines(manifest.FullName, array);
-			manifest.Refresh();
 		}
 
 		public void Unload()
@@ -124,6 +123,7 @@ namespace TordaVan.Patch.IO
 
 		public bool Load(FileInfo manifest)
 		{
+			manifest?.Refresh();
 			if (manifest == null || !manifest.Exists)
 			{
 				return false;

@@ -33,7 +33,7 @@ namespace TordaVan.Patch
         {
             get
             {
-				return TordaVan.Patch.Client.UserSettings.PatchSettings.TestCenter ? "203.0.113.10" : "203.0.113.10";
+				return UserSettings.PatchSettings.TestCenter ? "203.0.113.10" : "203.0.113.10";
 			}
         }
 
@@ -41,7 +41,7 @@ namespace TordaVan.Patch
 		{
 			get
 			{
-				return TordaVan.Patch.Client.UserSettings.PatchSettings.TestCenter ? "2594" : "2593";
+				return UserSettings.PatchSettings.TestCenter ? "2594" : "2593";
 			}
 		}
 
@@ -771,7 +771,7 @@ namespace TordaVan.Patch
 
 			if (!IsValidPath(path))
 			{
-				path = CombinePath(@path, "Ultima Online Project Ultima Beta");
+				path = CombinePath(path, "Ultima Online Project Ultima Beta");
 			}
 		}
 
@@ -779,7 +779,7 @@ namespace TordaVan.Patch
 		{
 			ValidateInstallPath(ref path);
 
-			if (!Register(@path, "client.exe", @"ClassicUO\ClassicUO.exe", @"Steam\UOS.exe", @"Razor\Razor.exe"))
+			if (!Register(path, "client.exe", @"ClassicUO\ClassicUO.exe", @"Steam\UOS.exe", @"Razor\Razor.exe"))
 			{
 				Output.ToConsole("Install: Could not register install paths.");
 				return false;
@@ -1286,7 +1286,7 @@ namespace TordaVan.Patch
 				CreateStartMenuShortcuts();
 			}
 
-			if (TordaVan.Patch.Client.UserSettings.PatchSettings.DesktopShortcuts)
+			if (UserSettings.PatchSettings.DesktopShortcuts)
 			{
 				if (!checkExisting || !HasDesktopShortcuts())
 				{
@@ -1354,7 +1354,7 @@ namespace TordaVan.Patch
                         var linkName = Path.GetFileNameWithoutExtension(file);
 						var isLegacyLinkName = Settings.LegacyTitles.Any(t => t.Equals(linkName, StringComparison.OrdinalIgnoreCase));
 
-						if (isLegacyLinkName && TordaVan.Patch.Client.UserSettings.PatchSettings.DesktopShortcuts && path.Equals(desktopPath, StringComparison.OrdinalIgnoreCase))
+						if (isLegacyLinkName && UserSettings.PatchSettings.DesktopShortcuts && path.Equals(desktopPath, StringComparison.OrdinalIgnoreCase))
 						{
 							// delete 'Project Ultima' shortcut in desktop
 							File.Delete(file);

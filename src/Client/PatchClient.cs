@@ -286,7 +286,7 @@ namespace TordaVan.Patch.Client
 			_Interrupted = true;
 			var r = false;
 
-			if (TordaVan.Patch.IO.FileHash.Interrupt())
+			if (FileHash.Interrupt())
 			{
 				r = true;
 
@@ -536,7 +536,7 @@ namespace TordaVan.Patch.Client
 			// The flag passed to Compute also decides whether the result is kept as LengthHashList
 			// or FileHashList.
 			var l = !Factory.Manifest.IsUpdated;
-			var h = TordaVan.Patch.IO.FileHash.Compute(Factory.Manifest, l, OnHash);
+			var h = FileHash.Compute(Factory.Manifest, l, OnHash);
 
 			if (_Exiting || _Interrupted)
 			{
@@ -583,7 +583,7 @@ namespace TordaVan.Patch.Client
 			}
 		}
 
-		private static void OnHash(Int32 i, Int32 v, TordaVan.Patch.IO.FileHash h)
+		private static void OnHash(Int32 i, Int32 v, FileHash h)
 		{
 			// v is files done so far: 250 of 1,000 shows "250 / 1,000" and a quarter-full bar.
 			UpdateSpeed("{0:#,0} / {1:#,0}", v, Factory.Manifest.Files.Count);
@@ -909,8 +909,8 @@ namespace TordaVan.Patch.Client
 			{
 				PatchState.ReleaseStates();
 
-				Factory.FileHashList = new TordaVan.Patch.IO.FileHash[0];
-				Factory.LengthHashList = new TordaVan.Patch.IO.FileHash[0];
+				Factory.FileHashList = new FileHash[0];
+				Factory.LengthHashList = new FileHash[0];
 
 				Factory.Manifest.Delete();
 				Factory.Manifest.Unload();

@@ -196,27 +196,27 @@ namespace TordaVan.Patch.Client
 		/// </summary>
 		private static Boolean? Deploy()
 		{
-			var cp = Path.Combine(Factory.BaseDirectory.FullName, AppName);
-			var np = Path.Combine(Factory.RootDirectory.FullName, FileName);
+			var currentPath = Path.Combine(Factory.BaseDirectory.FullName, AppName);
+			var newPath = Path.Combine(Factory.RootDirectory.FullName, FileName);
 
-			if (String.Equals(cp, np, StringComparison.OrdinalIgnoreCase))
+			if (String.Equals(currentPath, newPath, StringComparison.OrdinalIgnoreCase))
 			{
 				return null;
 			}
 
 			try
 			{
-				File.Copy(cp, np, true);
+				File.Copy(currentPath, newPath, true);
 
 				// Same folder means only the name changes: the old path goes into the .args file
 				// for the new instance to delete, and side files move to the new name.
-				if (String.Equals(Path.GetDirectoryName(cp), Path.GetDirectoryName(np), StringComparison.OrdinalIgnoreCase))
+				if (String.Equals(Path.GetDirectoryName(currentPath), Path.GetDirectoryName(newPath), StringComparison.OrdinalIgnoreCase))
 				{
-					AddFileArguments(Factory.RootDirectory.FullName, "-renamed " + cp);
+					AddFileArguments(Factory.RootDirectory.FullName, "-renamed " + currentPath);
 
 					foreach (var s in new[] { "args", "bak", "bin", "json", "log" })
 					{
-						try { File.Move(cp + "." + s, np + "." + s); } catch { }
+						try { File.Move(currentPath + "." + s, newPath + "." + s); } catch { }
 					}
 
 					return Restart("-renamed");
@@ -284,26 +284,26 @@ namespace TordaVan.Patch.Client
 			// Set first so the pipeline's checks see the interrupt while components stop;
 			// afterwards it stays true only if one of them reported an interrupt.
 			_Interrupted = true;
-			var r = false;
+			var interrupted = false;
 
 			if (FileHash.Interrupt())
 			{
-				r = true;
+				interrupted = true;
 
 				Factory.Manifest.Delete();
 			}
 
 			if (PatchProcessor.Interrupt())
 			{
-				r = true;
+				interrupted = true;
 			}
 
 			if (Installer.Interrupt())
 			{
-				r = true;
+				interrupted = true;
 			}
 
-			_Interrupted = r;
+			_Interrupted = interrupted;
 		}
 
 		public static Boolean Launch(String file, Boolean admin, Boolean exit, Boolean min)
@@ -535,8 +535,8 @@ namespace TordaVan.Patch.Client
 
 			// The flag passed to Compute also decides whether the result is kept as LengthHashList
 			// or FileHashList.
-			var l = !Factory.Manifest.IsUpdated;
-			var h = FileHash.Compute(Factory.Manifest, l, OnHash);
+			var byLength = !Factory.Manifest.IsUpdated;
+			var hashes = FileHash.Compute(Factory.Manifest, byLength, OnHash);
 
 			if (_Exiting || _Interrupted)
 			{
@@ -544,13 +544,13 @@ namespace TordaVan.Patch.Client
 				return;
 			}
 
-			if (l)
+			if (byLength)
 			{
-				Factory.LengthHashList = h;
+				Factory.LengthHashList = hashes;
 			}
 			else
 			{
-				Factory.FileHashList = h;
+				Factory.FileHashList = hashes;
 			}
 
 			ClearSpeed();
@@ -583,11 +583,11 @@ namespace TordaVan.Patch.Client
 			}
 		}
 
-		private static void OnHash(Int32 i, Int32 v, FileHash h)
+		private static void OnHash(Int32 index, Int32 done, FileHash hash)
 		{
-			// v is files done so far: 250 of 1,000 shows "250 / 1,000" and a quarter-full bar.
-			UpdateSpeed("{0:#,0} / {1:#,0}", v, Factory.Manifest.Files.Count);
-			UpdateProgress1(v, Factory.Manifest.Files.Count);
+			// done is files hashed so far: 250 of 1,000 shows "250 / 1,000" and a quarter-full bar.
+			UpdateSpeed("{0:#,0} / {1:#,0}", done, Factory.Manifest.Files.Count);
+			UpdateProgress1(done, Factory.Manifest.Files.Count);
 		}
 
 		public static void UpdateStatus(String value, params Object[] args)
@@ -681,18 +681,16 @@ namespace TordaVan.Patch.Client
 
 			try
 			{
-				var l = FileName;
-
 				// Resolved against the working directory and deleted right away, so its arguments
 				// are consumed once.
-				if (File.Exists(l + ".args"))
+				if (File.Exists(FileName + ".args"))
 				{
-					var a = File.ReadAllLines(l + ".args");
-					File.Delete(l + ".args");
+					var lines = File.ReadAllLines(FileName + ".args");
+					File.Delete(FileName + ".args");
 
-					for (var i = a.Length; --i >= 0;)
+					for (var i = lines.Length; --i >= 0;)
 					{
-						var arg = a[i];
+						var arg = lines[i];
 						if (arg.StartsWith("-relocated ", StringComparison.OrdinalIgnoreCase))
 						{
 							// 11 is the length of "-relocated "; 9 below is the length of
@@ -731,9 +729,7 @@ namespace TordaVan.Patch.Client
 								catch { Thread.Sleep(250); }
 							}
 
-							var ext = new[] { "args", "bak", "bin", "json", "log" };
-
-							foreach (var s in ext)
+							foreach (var s in new[] { "args", "bak", "bin", "json", "log" })
 							{
 								try { File.Delete(path + "." + s); }
 								catch { }
@@ -765,7 +761,7 @@ namespace TordaVan.Patch.Client
 
 			try
 			{
-				var cp = Process.GetCurrentProcess();
+				var current = Process.GetCurrentProcess();
 
 				if ((installed || renamed) && Installer.IsInstalled)
 				{
@@ -782,7 +778,7 @@ namespace TordaVan.Patch.Client
 
 				// The two name lists can overlap, so processes are grouped by Id and the first
 				// running one per Id is killed, waiting up to three seconds.
-				foreach (var p in proc.Where(p => p != null && p.Id != cp.Id).ToLookup(p => p.Id).Select(g => g.FirstOrDefault(p => !p.HasExited)).Where(p => p != null).ToArray())
+				foreach (var p in proc.Where(p => p != null && p.Id != current.Id).ToLookup(p => p.Id).Select(g => g.FirstOrDefault(p => !p.HasExited)).Where(p => p != null).ToArray())
 				{
 					try { p.Kill(); p.WaitForExit(3000); } catch { }
 				}
@@ -878,7 +874,7 @@ namespace TordaVan.Patch.Client
 
 			Installer.CheckRunning();
 
-			var b = true;
+			var start = true;
 
 			// Only the first run loads the manifest; later runs clear states, hashes, manifest and
 			// queue so the pipeline starts from scratch.
@@ -902,7 +898,7 @@ namespace TordaVan.Patch.Client
 
 				if (HasArgument("-updated"))
 				{
-					b = true;
+					start = true;
 				}
 			}
 			else
@@ -916,13 +912,13 @@ namespace TordaVan.Patch.Client
 				Factory.Manifest.Unload();
 
 				PatchProcessor.ClearQueue();
-				b = true;
+				start = true;
 			}
 
 			Interface.Running();
 			_Interrupted = false;
 
-			if (b)
+			if (start)
 			{
 				// Hinted as long-running and kept off the UI thread because the pipeline can block
 				// waiting on the patch queue.

@@ -45,23 +45,23 @@ namespace TordaVan.Patch.IO
 			_Computing = true;
 			try
 			{
-				FileHash[] array = new FileHash[manifest.Files.Count];
+				FileHash[] hashes = new FileHash[manifest.Files.Count];
 				DateTime utcNow = DateTime.UtcNow;
 				Output.ToConsole("Hashes: Processing");
 				int count = 0;
-				for (int j = 0; j < array.Length; j++)
+				for (int i = 0; i < hashes.Length; i++)
 				{
 					// The loop stops early when interrupted, when the process exits, or when the
 					// manifest list changes size; later slots stay null.
-					if (_Interrupt || !Thread.CurrentThread.IsAlive || Factory.Process.HasExited || manifest.Files.Count != array.Length)
+					if (_Interrupt || !Thread.CurrentThread.IsAlive || Factory.Process.HasExited || manifest.Files.Count != hashes.Length)
 					{
 						break;
 					}
-					array[j] = Compute(manifest.Files[j], byLength);
-					onHash?.Invoke(j, ++count, array[j]);
+					hashes[i] = Compute(manifest.Files[i], byLength);
+					onHash?.Invoke(i, ++count, hashes[i]);
 				}
 				Output.ToConsole("Hashes: Processed ({0:F2} seconds)", (DateTime.UtcNow - utcNow).TotalSeconds);
-				return array;
+				return hashes;
 			}
 			finally
 			{
@@ -112,15 +112,15 @@ namespace TordaVan.Patch.IO
 				size = stream.Length;
 				using (stream)
 				{
-					using (MD5 mD = MD5.Create())
+					using (MD5 md5 = MD5.Create())
 					{
 						// Length mode and empty files hash the size as an 8-byte big-endian value,
 						// so equal sizes give equal hashes on any host.
 						if (byLength || size == 0)
 						{
-							return GetHashString(mD.ComputeHash(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(size))));
+							return GetHashString(md5.ComputeHash(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(size))));
 						}
-						return GetHashString(mD.ComputeHash(stream));
+						return GetHashString(md5.ComputeHash(stream));
 					}
 				}
 			}
@@ -151,7 +151,7 @@ namespace TordaVan.Patch.IO
 
 		public FileHash(string file, string hash, long size)
 		{
-			RealName = (PrefixedName = file);
+			RealName = PrefixedName = file;
 			Prefix = string.Empty;
 			string fileName = Path.GetFileName(PrefixedName);
 			if (!string.IsNullOrWhiteSpace(fileName))
@@ -180,14 +180,14 @@ namespace TordaVan.Patch.IO
 		/// </summary>
 		public bool PathEquals(string path, StringComparison cmp)
 		{
-			string obj = RealName;
-			obj = obj.Replace('\\', '/');
-			obj = obj.Trim('/');
-			obj = obj.Trim();
+			string name = RealName;
+			name = name.Replace('\\', '/');
+			name = name.Trim('/');
+			name = name.Trim();
 			path = path.Replace('\\', '/');
 			path = path.Trim('/');
 			path = path.Trim();
-			return string.Equals(obj, path, cmp);
+			return string.Equals(name, path, cmp);
 		}
 
 		public override int GetHashCode()

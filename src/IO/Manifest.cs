@@ -90,13 +90,13 @@ namespace TordaVan.Patch.IO
 				manifest.Directory.Refresh();
 			}
 			manifest.Refresh();
-			string[] array = new string[1 + Files.Count];
-			array[0] = string.Format("[{0}]", Version);
-			for (int i = 1; i < array.Length; i++)
+			string[] lines = new string[1 + Files.Count];
+			lines[0] = string.Format("[{0}]", Version);
+			for (int i = 1; i < lines.Length; i++)
 			{
-				array[i] = Files[i - 1];
+				lines[i] = Files[i - 1];
 			}
-			File.WriteAllLines(manifest.FullName, array);
+			File.WriteAllLines(manifest.FullName, lines);
 		}
 
 		public void Unload()
@@ -128,8 +128,8 @@ namespace TordaVan.Patch.IO
 			{
 				return false;
 			}
-			bool isLoaded = IsLoaded;
-			Version version = Version;
+			bool wasLoaded = IsLoaded;
+			Version previous = Version;
 			// Unload with loading set keeps Version, so a file without a valid header keeps the
 			// version held before.
 			Unload(loading: true);
@@ -140,26 +140,26 @@ namespace TordaVan.Patch.IO
 				{
 					while (!streamReader.EndOfStream)
 					{
-						string text = streamReader.ReadLine();
-						if (string.IsNullOrWhiteSpace(text))
+						string line = streamReader.ReadLine();
+						if (string.IsNullOrWhiteSpace(line))
 						{
 							continue;
 						}
-						text = text.Trim();
+						line = line.Trim();
 						// Lines starting with # are comments; a bracketed line that fails to parse
 						// as a version is dropped, not added as a file.
-						if (!text.StartsWith("#"))
+						if (!line.StartsWith("#"))
 						{
-							if (text.StartsWith("[") && text.EndsWith("]"))
+							if (line.StartsWith("[") && line.EndsWith("]"))
 							{
-								if (Version.TryParse(text.Trim('[', ']'), out Version result))
+								if (Version.TryParse(line.Trim('[', ']'), out Version result))
 								{
 									Version = result;
 								}
 							}
 							else
 							{
-								Files.Add(text);
+								Files.Add(line);
 							}
 						}
 					}
@@ -171,7 +171,7 @@ namespace TordaVan.Patch.IO
 			}
 			// IsUpdated is set on a first load after Unload cleared Version, or when a reload
 			// finds a higher version than the one already loaded.
-			if (version == null || (isLoaded && version < Version))
+			if (previous == null || (wasLoaded && previous < Version))
 			{
 				IsUpdated = true;
 			}

@@ -185,10 +185,10 @@ namespace TordaVan.Patch.Client
 									}
 
 									if ( value != null )
-	{
-		oldEntries[pi.Name] = value;
-		isDirty = true;
-	}
+								{
+									oldEntries[pi.Name] = value;
+									isDirty = true;
+								}
 								}
 
 								// A registry value is used first, then a stored JSON entry. Values
@@ -196,7 +196,6 @@ namespace TordaVan.Patch.Client
 								// numbers take the same parse path. An unparsable value leaves the
 								// field default in place but keeps the stored entry.
 								if ( value != null || (oldEntries.TryGetValue( pi.Name, out value ) && value != null) )
-
 								{
 									if ( TryParse( pi, value.ToString(), out value ) )
 										pi.SetValue( null, value, null );
@@ -287,10 +286,10 @@ namespace TordaVan.Patch.Client
 					{
 						try
 						{
-							var comboName = $"{namePrefix}{pi.Name}";
-							var oNew = ui.OptionsElements.FirstOrDefault( o => o.Name == comboName );
-							if ( oNew != null )
-								Register( pi, oNew );
+							var controlName = $"{namePrefix}{pi.Name}";
+							var control = ui.OptionsElements.FirstOrDefault( o => o.Name == controlName );
+							if ( control != null )
+								Register( pi, control );
 						}
 						catch
 						{
@@ -814,7 +813,7 @@ namespace TordaVan.Patch.Client
 			/// The Factory defaults are read when this class is first used, so the stored file
 			/// captures the factory values as defaults.
 			/// </summary>
-			private static Int32 _UpdatePort = int.Parse( "2595" ), _FileBufferSize = Factory.FileBufferSize, _FileTaskCount = Factory.FileTaskCount;
+			private static Int32 _UpdatePort = 2595, _FileBufferSize = Factory.FileBufferSize, _FileTaskCount = Factory.FileTaskCount;
 
 			[System.ComponentModel.Description( "Enable or disable automatic updates." )]
 			[ParseHandler( typeof(Boolean), "TryParse" )]

@@ -744,11 +744,11 @@ namespace TordaVan.Patch
 				}
 			}
 
-			var d = NormalizePath(@"Ultima Online Project Ultima Beta");
+			var folderName = NormalizePath(@"Ultima Online Project Ultima Beta");
 
 			// The match must be after position 0; a path that begins with the name does not
 			// qualify.
-			if (path.IndexOf(d, StringComparison.OrdinalIgnoreCase) > 0)
+			if (path.IndexOf(folderName, StringComparison.OrdinalIgnoreCase) > 0)
 			{
 				return true;
 			}
@@ -836,18 +836,18 @@ namespace TordaVan.Patch
 
 			try
 			{
-				using (var wow = Registry.LocalMachine.CreateSubKey(RegistryKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
+				using (var key = Registry.LocalMachine.CreateSubKey(RegistryKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
 				{
-					if (wow == null)
+					if (key == null)
 						return false;
 
 					FixPaths(ref installDir, ref exePath, ref classicuoPath, ref steamPath, ref razorPath);
 
-					wow.SetValue(InstallDirKey, installDir);
-					wow.SetValue(UOExePathKey, exePath);
-					wow.SetValue(ClassicUOExePathKey, classicuoPath);
-					wow.SetValue(SteamExePathKey, steamPath);
-                    wow.SetValue(RazorExePathKey, razorPath);
+					key.SetValue(InstallDirKey, installDir);
+					key.SetValue(UOExePathKey, exePath);
+					key.SetValue(ClassicUOExePathKey, classicuoPath);
+					key.SetValue(SteamExePathKey, steamPath);
+                    key.SetValue(RazorExePathKey, razorPath);
                 }
 
 				using (var uri = Registry.ClassesRoot.CreateSubKey("projectultima", RegistryKeyPermissionCheck.ReadWriteSubTree))
@@ -1761,11 +1761,11 @@ namespace TordaVan.Patch
 
 			try
 			{
-				var clientProc = FileVersionInfo.GetVersionInfo(CombinePath("client.exe"));
+				var clientInfo = FileVersionInfo.GetVersionInfo(CombinePath("client.exe"));
 
-				if (!string.IsNullOrWhiteSpace(clientProc.FileVersion))
+				if (!string.IsNullOrWhiteSpace(clientInfo.FileVersion))
 				{
-					json["clientversion"] = clientProc.FileVersion.Replace(",", ".").Replace(" ", string.Empty).Trim();
+					json["clientversion"] = clientInfo.FileVersion.Replace(",", ".").Replace(" ", string.Empty).Trim();
 				}
 			}
 			catch
